@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Serialization;
 
 namespace AlvoMex.Core;
 
@@ -48,6 +49,24 @@ public static class DeviceProfiles
     /// Look up a device profile by ID. Returns the Pixel 8 profile (All[3]) if not found.
     /// </summary>
     public static DeviceProfile Find(string id) => All.FirstOrDefault(p => p.Id == id) ?? All[3];
+}
+
+/// <summary>
+/// A phone the user made. AvdManager stores it as callarel-phone.json in the phone's AVD folder.
+/// </summary>
+public class PhoneInfo
+{
+    public string Id { get; set; }            // AVD name (see AvdManager.MakeId)
+    public string DisplayName { get; set; }
+    public string ProfileId { get; set; }
+    public string Api { get; set; }           // "35", "34.1"
+    public int RamMb { get; set; }
+    public int Cores { get; set; }
+    public int StorageGb { get; set; }
+    public string Gpu { get; set; }           // auto / host / swiftshader_indirect
+    public DateTime Created { get; set; }
+
+    [JsonIgnore] public DeviceProfile Profile => DeviceProfiles.Find(ProfileId);
 }
 
 /// <summary>

@@ -11,6 +11,9 @@ using System.Threading.Tasks;
 
 namespace AlvoMex.Core
 {
+    /// <summary>What an install is doing now: Percent is -1 while it can't be measured; Eta in seconds, -1 when unknown.</summary>
+    public record InstallProgress(string Stage, string Detail, double Percent, double Speed = 0, double Eta = -1);
+
     /// <summary>Installs SDK packages from the archives published in the Android SDK repository.
     /// Downloads with resume and an ETA, checks the SHA-1 the repository publishes,
     /// and unpacks — no external sdkmanager or curl needed.</summary>
@@ -146,7 +149,7 @@ namespace AlvoMex.Core
 
         private async Task<string> DownloadAsync(SdkArchive a, string label, IProgress<InstallProgress> p, CancellationToken ct)
         {
-            string dir = Path.Combine(S.SdkRoot, ".downloads");
+            string dir = S.DownloadsDir;
             Directory.CreateDirectory(dir);
             string final = Path.Combine(dir, a.FileName);
             if (a.Sha1 != null && File.Exists(final) && new FileInfo(final).Length == a.Size)
