@@ -32,6 +32,8 @@ public class EmulatorServiceTests
         await emu.LaunchAsync(phone, cold: false, wipe: false, gpu: "auto");
         Assert.True(emu.Running.TryGetValue(phone.Id, out var rp));
         Assert.True(File.Exists(flag));
+        var early = await Assert.ThrowsAsync<InvalidOperationException>(() => emu.OpenPlayStoreAsync(phone.Id));
+        Assert.Matches("not found|Can't find service", early.Message);   // adb's own words, not booted yet
         await Until(() => rp.Booted, "booted");
         Assert.Equal(2, states.Count(id => id == phone.Id));             // started, booted
         Assert.Contains("Boot completed", rp.Tail());

@@ -56,6 +56,9 @@ public partial class EmulatorService
         psi.Environment["ANDROID_USER_HOME"] = S.UserHome;
         psi.Environment["ANDROID_EMULATOR_HOME"] = S.UserHome;
 
+        // Left behind only if this session doesn't end cleanly; AvdManager.PrepareSafeBoot consumes it.
+        string flag = Path.Combine(new AvdManager(S).AvdDir(info.Id), "callarel-session.flag");
+        File.WriteAllText(flag, DateTime.Now.ToString("o"));
         Directory.CreateDirectory(S.LogsDir);
         var log = new StreamWriter(new FileStream(rp.LogPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
         void Line(string? l)
@@ -68,9 +71,6 @@ public partial class EmulatorService
         proc.OutputDataReceived += (_, e) => Line(e.Data);
         proc.ErrorDataReceived += (_, e) => Line(e.Data);
 
-        // Left behind only if this session doesn't end cleanly; AvdManager.PrepareSafeBoot consumes it.
-        string flag = Path.Combine(new AvdManager(S).AvdDir(info.Id), "callarel-session.flag");
-        File.WriteAllText(flag, DateTime.Now.ToString("o"));
         try { proc.Start(); }
         catch
         {
