@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -8,9 +9,9 @@ namespace AlvoMex.UI;
 public enum PhoneState { Off, Starting, Offline, Booted, Stopping }
 
 /// <summary>A phone card: the phone on disk and what it is doing now.</summary>
-public class PhoneVM : System.ComponentModel.INotifyPropertyChanged
+public class PhoneVM : INotifyPropertyChanged
 {
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
     private PhoneState _state;
 
     public PhoneVM(PhoneInfo info) => Info = info;
@@ -35,14 +36,14 @@ public class PhoneVM : System.ComponentModel.INotifyPropertyChanged
 
     private void Notify(params string[] names)
     {
-        foreach (var n in names) PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(n));
+        foreach (var n in names) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
     }
 }
 
 /// <summary>An Android version on the Create page.</summary>
-public class VersionVM : System.ComponentModel.INotifyPropertyChanged
+public class VersionVM : INotifyPropertyChanged
 {
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
     private bool _installed;
 
     public VersionVM(SystemImage img, bool installed) { Img = img; _installed = installed; }
