@@ -26,7 +26,8 @@ public class EmulatorServiceTests
         emu.StateChanged += states.Enqueue;
         string? crash = null;
         emu.Crashed += (_, output) => crash = output;
-        var flag = Path.Combine(new AvdManager(t.S).AvdDir(phone.Id), "callarel-session.flag");
+        var avdDir = new AvdManager(t.S).AvdDir(phone.Id);
+        var flag = Path.Combine(avdDir, "callarel-session.flag");
 
         Assert.Equal(0, (await emu.AccelCheckAsync()).ExitCode);
         await emu.LaunchAsync(phone, cold: false, wipe: false, gpu: "auto");
@@ -37,7 +38,7 @@ public class EmulatorServiceTests
         await Until(() => rp.Booted, "booted");
         Assert.Equal(2, states.Count(id => id == phone.Id));             // started, booted
         Assert.Contains("Boot completed", rp.Tail());
-        Assert.True(File.Exists(Path.Combine(new AvdManager(t.S).AvdDir(phone.Id), "userdata-qemu.img")));
+        Assert.True(File.Exists(Path.Combine(avdDir, "userdata-qemu.img")));
 
         Assert.Null(await emu.InstallApkAsync(phone.Id, t.File("app.apk", File.ReadAllBytes(ZipOf("AndroidManifest.xml")))));
         Assert.StartsWith("INSTALL_PARSE_FAILED_NOT_APK", await emu.InstallApkAsync(phone.Id, t.File("notes.apk", "hello"u8.ToArray())));

@@ -91,7 +91,7 @@ public partial class EmulatorService
     private async Task WatchAsync(RunningPhone rp, StreamWriter log, string flag)
     {
         var exited = rp.Proc.WaitForExitAsync();
-        while (!exited.IsCompleted && !rp.StopRequested)
+        while (true)
         {
             await Task.WhenAny(exited, Task.Delay(BootPollMs));
             if (exited.IsCompleted || rp.StopRequested) break;
