@@ -1081,7 +1081,8 @@ public partial class MainWindow : Window
             prog.Report(Path.GetFileName(file));
             File.Copy(file, file.Replace(from, to), true);
         }
-        Directory.Delete(from, true);
+        // every file is in the new folder now; a locked leftover in the old one mustn't undo the move
+        try { Directory.Delete(from, true); } catch { }
     }
 
     private void OpenData_Click(object s, RoutedEventArgs e) => OpenFolder(S.DataRoot);
