@@ -7,7 +7,7 @@ namespace AlvoMex.Core
 {
     public class AppSettings
     {
-        // Where everything lives. Defaults to <system drive>\SCSDroidForge; it can point at another writable disk.
+        // Where everything lives. Defaults to <system drive>\AlvoMex; it can point at another writable disk.
         public string DataRoot { get; set; }
 
         [JsonIgnore] public string SdkRoot => Path.Combine(DataRoot, "sdk");
@@ -22,12 +22,12 @@ namespace AlvoMex.Core
         public bool ShowPhoneDock { get; set; } = true;
 
         public static string ConfigDir => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "CALLAREL DroidForge");
-        static string File_ => Path.Combine(ConfigDir, "settings.json");
+        static string SettingsFile => Path.Combine(ConfigDir, "settings.json");
 
         public static AppSettings Load()
         {
             AppSettings s = null;
-            try { if (System.IO.File.Exists(File_)) s = JsonSerializer.Deserialize<AppSettings>(System.IO.File.ReadAllText(File_)); } catch { }
+            try { if (System.IO.File.Exists(SettingsFile)) s = JsonSerializer.Deserialize<AppSettings>(System.IO.File.ReadAllText(SettingsFile)); } catch { }
             if (s == null) s = new AppSettings();
             if (string.IsNullOrWhiteSpace(s.DataRoot)) s.DataRoot = DefaultDataRoot();
             if (s.AcceptedLicenses == null) s.AcceptedLicenses = new List<string>();
@@ -47,7 +47,7 @@ namespace AlvoMex.Core
         public void Save()
         {
             // A failed save must never crash the app.
-            try { Directory.CreateDirectory(ConfigDir); System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true })); }
+            try { Directory.CreateDirectory(ConfigDir); System.IO.File.WriteAllText(SettingsFile, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true })); }
             catch { }
         }
 
