@@ -53,10 +53,10 @@ public partial class MainWindow : Window
         InitializeComponent();
         S = AppSettings.Load();
         Log.Init(S.LogsDir);
-        Log.Info("DroidForge 1.4.3 starting. Data root: " + S.DataRoot);
+        Log.Info("DroidForge " + App.AppVersion + " starting. Data root: " + S.DataRoot);
         Http = new HttpClient(new SocketsHttpHandler { AutomaticDecompression = System.Net.DecompressionMethods.All, ConnectTimeout = TimeSpan.FromSeconds(30) })
         { Timeout = Timeout.InfiniteTimeSpan };
-        Http.DefaultRequestHeaders.UserAgent.ParseAdd("CALLAREL-DroidForge/1.4.3");
+        Http.DefaultRequestHeaders.UserAgent.ParseAdd("CALLAREL-DroidForge/" + App.AppVersion);
         CreateServices();
 
         long ram = Native.TotalRamBytes();
@@ -106,9 +106,9 @@ public partial class MainWindow : Window
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         AnimateBackground();
-        VersionText.Text = "v1.4.3";
-        AboutTitle.Text = "CALLAREL DroidForge v1.4.3";
-        Hero.SetPhone((2.2), "Android", "CALLAREL DroidForge", ScreenArt.Palettes[0].Top, ScreenArt.Palettes[0].Bottom);
+        VersionText.Text = "v" + App.AppVersion;
+        AboutTitle.Text = "CALLAREL DroidForge v" + App.AppVersion;
+        Hero.SetPhone(2.2, "Android", "CALLAREL DroidForge", ScreenArt.Palettes[0].Top, ScreenArt.Palettes[0].Bottom);
 
         ProfileList.SelectedIndex = DeviceProfiles.All.FindIndex(p => p.Id == "pixel_8");
         switch (S.DefaultGpu)
