@@ -18,12 +18,10 @@ public class EmulatorDock : Window
     private static readonly Brush IconFg   = PhoneVM.Freeze(new SolidColorBrush(Color.FromRgb(228, 232, 240)));
     private static readonly Brush Cyan     = PhoneVM.Freeze(new SolidColorBrush(Color.FromRgb(0, 229, 255)));
 
-    const uint SWP_SHOWWINDOW = 0x0040;
-
     readonly PhoneVM _vm;
     readonly EmulatorService _emu;
     readonly Func<PhoneVM, Task> _toggleFullScreen;
-    readonly Action<PhoneVM, EmulatorService.MirrorMode, AlvoMex.Core.Native.RECT> _startMirror;
+    readonly Action<PhoneVM, EmulatorService.MirrorMode, Native.RECT> _startMirror;
     readonly Action _showApp;
     readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(110) };
     nint _hwnd, _owner;
@@ -32,7 +30,7 @@ public class EmulatorDock : Window
     Button? _pressed;
 
     public EmulatorDock(PhoneVM vm, EmulatorService emu, Func<PhoneVM, Task> toggleFullScreen,
-        Action<PhoneVM, EmulatorService.MirrorMode, AlvoMex.Core.Native.RECT> startMirror, Action showApp)
+        Action<PhoneVM, EmulatorService.MirrorMode, Native.RECT> startMirror, Action showApp)
     {
         _vm = vm; _emu = emu; _toggleFullScreen = toggleFullScreen; _startMirror = startMirror; _showApp = showApp;
         WindowStyle = WindowStyle.None; AllowsTransparency = true; Background = Brushes.Transparent;
@@ -103,8 +101,8 @@ public class EmulatorDock : Window
         int left = r.Left, top = r.Bottom + 4;
         if (top + h > screen.Bottom) { top = Math.Max(screen.Top, Math.Min(r.Bottom, screen.Bottom) - h); left = r.Right + 3; if (left + w > screen.Right) left = r.Left - w - 3; }
         nint above = Native.GetWindow(fs, Native.GW_HWNDPREV);
-        if (above == _hwnd) Native.SetWindowPos(_hwnd, nint.Zero, left, top, w, h, SWP_SHOWWINDOW | Native.SWP_NOACTIVATE | Native.SWP_NOZORDER);
-        else Native.SetWindowPos(_hwnd, above, left, top, w, h, SWP_SHOWWINDOW | Native.SWP_NOACTIVATE);
+        if (above == _hwnd) Native.SetWindowPos(_hwnd, nint.Zero, left, top, w, h, Native.SWP_SHOWWINDOW | Native.SWP_NOACTIVATE | Native.SWP_NOZORDER);
+        else Native.SetWindowPos(_hwnd, above, left, top, w, h, Native.SWP_SHOWWINDOW | Native.SWP_NOACTIVATE);
         _visibleState = true;
         ((TextBlock)((Border)_fsBtn!.Content).Child).Text = _vm.IsFullScreen ? "\uE73F" : "\uE740";  // shrink icon while on
     }
@@ -138,13 +136,13 @@ public class EmulatorDock : Window
         // ── FULL SCREEN (rich-row menu, no submenu popup): centered on any display
         Section("FULL SCREEN");
         Item("\uE740", "Full screen on this display", async () => await _toggleFullScreen(_vm));
-        var monitors = AlvoMex.Core.Native.Monitors();
+        var monitors = Native.Monitors();
         if (monitors.Count > 1)  // one entry per display when there are several
             for (int i = 0; i < monitors.Count; i++) { var m = monitors[i];
                 Item("\uE7F4", $"Full screen on display {i + 1}  ({m.Bounds.Right - m.Bounds.Left}×{m.Bounds.Bottom - m.Bounds.Top}{(m.Primary ? ", main" : "")})",
                      () => _startMirror(_vm, EmulatorService.MirrorMode.FullScreen, m.Bounds)); }
 
-        Item("\uE7C4", "Resizable window (drag to any size, or maximize)", () => _startMirror(_vm, EmulatorService.MirrorMode.Window, AlvoMex.Core.Native.MonitorOf(main)), true);
+        Item("\uE7C4", "Resizable window (drag to any size, or maximize)", () => _startMirror(_vm, EmulatorService.MirrorMode.Window, Native.MonitorOf(main)), true);
 
         // ── WINDOW SIZE PRESETS — real window resize
         Section("WINDOW SIZE");
