@@ -113,39 +113,39 @@ public class Phone3DView : Grid
         var body = new Model3DGroup();
 
         // Body: a rounded slab with a dark front, a tinted back and extruded bezel sides.
-        var oRing = RoundedRect(_w, _h, cornerR, 10);
+        var outline = RoundedRect(_w, _h, cornerR, 10);
         var bezelMat = new MaterialGroup();
         bezelMat.Children.Add(new DiffuseMaterial(new LinearGradientBrush(Mix(_a, Colors.Gray, 0.4), Mix(_b, Colors.Black, 0.3), 90)));
         bezelMat.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromRgb(220, 225, 240)), 40));
+        var frontMat = new MaterialGroup();
+        frontMat.Children.Add(new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(8, 10, 16))));
+        frontMat.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromRgb(160, 170, 200)), 70));
         var backMat = new MaterialGroup();
-        backMat.Children.Add(new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(8, 10, 16))));
-        backMat.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromRgb(160, 170, 200)), 70));
-        var sideMat = new MaterialGroup();
-        sideMat.Children.Add(new DiffuseMaterial(new LinearGradientBrush(_a, _b, 45)));
-        sideMat.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromRgb(255, 255, 255)), 60));
+        backMat.Children.Add(new DiffuseMaterial(new LinearGradientBrush(_a, _b, 45)));
+        backMat.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromRgb(255, 255, 255)), 60));
 
-        body.Children.Add(new GeometryModel3D(Face(oRing, DepthFull / 2, front: true), backMat));
-        body.Children.Add(new GeometryModel3D(Face(oRing, -DepthFull / 2, front: false), sideMat));
-        body.Children.Add(new GeometryModel3D(Sides(oRing, DepthFull), bezelMat));
+        body.Children.Add(new GeometryModel3D(Face(outline, DepthFull / 2, front: true), frontMat));
+        body.Children.Add(new GeometryModel3D(Face(outline, -DepthFull / 2, front: false), backMat));
+        body.Children.Add(new GeometryModel3D(Sides(outline, DepthFull), bezelMat));
 
         // The screen as a textured face (slightly in front of the body), self-lit by the
         // rendered screen content.
         var inner = RoundedRect(_w - bezel * 2, _h - bezel * 2, Math.Max(0.02, cornerR - bezel), 10);
-        var uv = ScreenArt.Render(_aspect, _title, _sub, _a, _b, 360);
+        var screen = ScreenArt.Render(_aspect, _title, _sub, _a, _b, 360);
         var displayMat = new MaterialGroup();
         displayMat.Children.Add(new DiffuseMaterial(Brushes.Black));
-        displayMat.Children.Add(new EmissiveMaterial(new ImageBrush(uv)));   // self-lit content
+        displayMat.Children.Add(new EmissiveMaterial(new ImageBrush(screen)));   // self-lit content
         displayMat.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromArgb(120, 255, 255, 255)), 90));
         body.Children.Add(new GeometryModel3D(Face(inner, DepthFull / 2 + 0.003, front: true, uv: new Size(_w - bezel * 2, _h - bezel * 2)), displayMat));
 
         // Camera block: a dark rounded bump on the back, near the top.
-        var punchPts = RoundedRect(_w * 0.42, _w * 0.18, _w * 0.08, 6);
-        var punch = Face(Offset(punchPts, -_w * 0.18, _h / 2 - _w * 0.22), -DepthFull / 2 - 0.035, front: false);
-        var punchMat = new MaterialGroup();
-        punchMat.Children.Add(new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(16, 18, 26))));
-        punchMat.Children.Add(new SpecularMaterial(Brushes.White, 80));
-        body.Children.Add(new GeometryModel3D(punch, punchMat));
-        body.Children.Add(new GeometryModel3D(Sides(Offset(punchPts, -_w * 0.18, _h / 2 - _w * 0.22), 0.035, -DepthFull / 2 - 0.0175), bezelMat));
+        var cameraPts = RoundedRect(_w * 0.42, _w * 0.18, _w * 0.08, 6);
+        var camera = Face(Offset(cameraPts, -_w * 0.18, _h / 2 - _w * 0.22), -DepthFull / 2 - 0.035, front: false);
+        var cameraMat = new MaterialGroup();
+        cameraMat.Children.Add(new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(16, 18, 26))));
+        cameraMat.Children.Add(new SpecularMaterial(Brushes.White, 80));
+        body.Children.Add(new GeometryModel3D(camera, cameraMat));
+        body.Children.Add(new GeometryModel3D(Sides(Offset(cameraPts, -_w * 0.18, _h / 2 - _w * 0.22), 0.035, -DepthFull / 2 - 0.0175), bezelMat));
 
         _phoneVisual.Content = body;
 
