@@ -17,13 +17,11 @@ using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
 using WpfColors = System.Windows.Media.Colors;
 using WpfLinearGradientBrush = System.Windows.Media.LinearGradientBrush;
-using WpfMatrix3D = System.Windows.Media.Media3D.Matrix3D;
 using WpfPen = System.Windows.Media.Pen;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
 using WpfSize = System.Windows.Size;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfVector3D = System.Windows.Media.Media3D.Vector3D;
 
 namespace AlvoMex.UI;
 
@@ -71,7 +69,7 @@ public class LogoBackdrop : Grid
 
     // periodic light sweep
     private readonly Ellipse _sweepStreak, _sweepCore;
-    private readonly System.Collections.Generic.List<Ellipse> _ghosts;
+    private readonly List<Ellipse> _ghosts;
 
     // wordmark, grain, vignette and flash
     private readonly Viewbox _title;
@@ -144,7 +142,7 @@ public class LogoBackdrop : Grid
 
         _sweepStreak = new Ellipse { Opacity = 0 };
         _sweepCore = new Ellipse { Opacity = 0 };
-        _ghosts = new System.Collections.Generic.List<Ellipse>();
+        _ghosts = new List<Ellipse>();
 
         IsHitTestVisible = false;
         ClipToBounds = true;
@@ -267,13 +265,13 @@ public class LogoBackdrop : Grid
         var glow = new MaterialGroup();
         glow.Children.Add(new DiffuseMaterial(WpfBrushes.Black));
         glow.Children.Add(new EmissiveMaterial(_glowBrush));
-        const double Width = 0.64, Height = 1.06, Rr = 0.13;
+        const double VisorWidth = 0.64, VisorHeight = 1.06, VisorCorner = 0.13;
         body.Children.Add(Model(Lathe(Hex(1.0), new[] { (0.25, -0.036), (0.28, -0.036) }), glow));
         body.Children.Add(Model(Lathe(Hex(1.0), new[] { (0.097, 0.1185), (0.113, 0.1185) }), glow));
 
         // The visor, a real rounded rectangle whose front face carries the emblem
         List<WpfPoint> Rect(double inset)
-                => RoundedRect(Width - inset * 2, Height - inset * 2, Math.Max(0.02, Rr - inset), 10);
+                => RoundedRect(VisorWidth - inset * 2, VisorHeight - inset * 2, Math.Max(0.02, VisorCorner - inset), 10);
         body.Children.Add(Model(Lathe(Rect, new[] { (0.0, -0.04), (0.0, 0.09), (0.012, 0.115), (0.03, 0.13), (0.04, 0.14) }), face));
 
         // The emblem, an emissive face on its own forward plane.
@@ -281,7 +279,7 @@ public class LogoBackdrop : Grid
         faceGlow.Children.Add(new DiffuseMaterial(WpfBrushes.Black));
         faceGlow.Children.Add(new EmissiveMaterial(_faceGlow));
         faceGlow.Children.Add(new SpecularMaterial(new WpfSolidColorBrush(WpfColor.FromRgb(48, 56, 74)), 160));
-        body.Children.Add(Model(Fan(Rect(0.04), 0.14, new System.Windows.Size(Width - 0.08, Height - 0.08)), faceGlow));
+        body.Children.Add(Model(Fan(Rect(0.04), 0.14, new System.Windows.Size(VisorWidth - 0.08, VisorHeight - 0.08)), faceGlow));
 
         var t3 = new Transform3DGroup();
         t3.Children.Add(_scale);
@@ -295,9 +293,9 @@ public class LogoBackdrop : Grid
         rings.Children.Add(CometRing(1.25, 0.019, WpfColor.FromRgb(180, 120, 255), _ring2, 64, -38));
 
         var axis = new EmissiveMaterial(new WpfSolidColorBrush(WpfColor.FromArgb(110, 0, 229, 255)));
-        var axis_g = Model(Lathe(Hex(1.14), new[] { (0.0, -0.22), (0.012, -0.22) }), axis);
-        axis_g.Transform = new RotateTransform3D(_ring3);
-        rings.Children.Add(axis_g);
+        var axisModel = Model(Lathe(Hex(1.14), new[] { (0.0, -0.22), (0.012, -0.22) }), axis);
+        axisModel.Transform = new RotateTransform3D(_ring3);
+        rings.Children.Add(axisModel);
 
         _vp.Children.Add(new ModelVisual3D { Content = body, Transform = t3 });
         _vp.Children.Add(new ModelVisual3D { Content = rings, Transform = t3 });
@@ -417,18 +415,18 @@ public class LogoBackdrop : Grid
         _flares.Children.Add(_sweepStreak);
         _flares.Children.Add(_sweepCore);
         // lens ghosts mirrored through the centre while the sweep travels
-        var ghostC = new[] { WpfColor.FromRgb(0, 229, 255), WpfColor.FromRgb(160, 110, 255), WpfColor.FromRgb(255, 200, 120), WpfColor.FromRgb(0, 180, 255) };
-        var ghostS = new[] { 60d, 34, 90, 22 };
+        var ghostColors = new[] { WpfColor.FromRgb(0, 229, 255), WpfColor.FromRgb(160, 110, 255), WpfColor.FromRgb(255, 200, 120), WpfColor.FromRgb(0, 180, 255) };
+        var ghostSizes = new[] { 60d, 34, 90, 22 };
         for (int gi = 0; gi < 4; gi++)
         {
             var g = new Ellipse
             {
-                Width = ghostS[gi], Height = ghostS[gi], Opacity = 0,
+                Width = ghostSizes[gi], Height = ghostSizes[gi], Opacity = 0,
                 Fill = new RadialGradientBrush(
-                    WpfColor.FromArgb(10, ghostC[gi].R, ghostC[gi].G, ghostC[gi].B),
-                    WpfColor.FromArgb(70, ghostC[gi].R, ghostC[gi].G, ghostC[gi].B))
+                    WpfColor.FromArgb(10, ghostColors[gi].R, ghostColors[gi].G, ghostColors[gi].B),
+                    WpfColor.FromArgb(70, ghostColors[gi].R, ghostColors[gi].G, ghostColors[gi].B))
                 { GradientOrigin = new WpfPoint(0.5, 0.5) },
-                Stroke = new WpfSolidColorBrush(WpfColor.FromArgb(60, ghostC[gi].R, ghostC[gi].G, ghostC[gi].B)),
+                Stroke = new WpfSolidColorBrush(WpfColor.FromArgb(60, ghostColors[gi].R, ghostColors[gi].G, ghostColors[gi].B)),
                 StrokeThickness = 1.5
             };
             _ghosts.Add(g);
@@ -538,7 +536,7 @@ public class LogoBackdrop : Grid
         if (cw < 10) return;
         // Intro, a swift materialization rather than a slow assembly
         double intro = EaseOutCubic(t / 3.2);
-        double cterm = Smooth(0.2, 2.6, t);
+        double lightIn = Smooth(0.2, 2.6, t);
 
         _cam.Position = new Point3D(0, -0.2, _baseDist * (1 + 2.8 * (1 - intro)));
         _roll.Angle = -25 * (1 - intro);
@@ -553,17 +551,16 @@ public class LogoBackdrop : Grid
         _pitch.Angle = -6 + 6 * Math.Sin(t * 0.2);
         _float.OffsetY = 0.05 * Math.Sin(t * 0.85);
 
-        double il = cterm;
-        _key.Color = Scale(WpfColor.FromRgb(255, 238, 214), il * (0.85 + 0.15 * Math.Sin(t * 0.7)));
+        _key.Color = Scale(WpfColor.FromRgb(255, 238, 214), lightIn * (0.85 + 0.15 * Math.Sin(t * 0.7)));
         _key.Direction = new Vector3D(-0.35 + 0.6 * Math.Sin(t * 0.33), -0.45 + 0.25 * Math.Cos(t * 0.27), -1);
-        _rimL.Color = Scale(WpfColor.FromRgb(40, 150, 220), il);
-        _rimR.Color = Scale(WpfColor.FromRgb(150, 80, 230), il);
+        _rimL.Color = Scale(WpfColor.FromRgb(40, 150, 220), lightIn);
+        _rimR.Color = Scale(WpfColor.FromRgb(150, 80, 230), lightIn);
 
         var pc = new Point3D(2.2 * Math.Cos(t * 0.5), 1.3 * Math.Sin(t * 0.5) + 0.2, 1.4 * Math.Sin(t * 0.5 + 1.2) + 0.6);
         var pp = new Point3D(-2.2 * Math.Cos(t * 0.43 + 1.4), -1.3 * Math.Sin(t * 0.43 + 1.4), 1.4 * Math.Cos(t * 0.43) + 0.6);
         _cyan.Position = pc; _purple.Position = pp;
-        _cyan.Color = Scale(WpfColor.FromRgb(0, 229, 255), il);
-        _purple.Color = Scale(WpfColor.FromRgb(170, 100, 255), il);
+        _cyan.Color = Scale(WpfColor.FromRgb(0, 229, 255), lightIn);
+        _purple.Color = Scale(WpfColor.FromRgb(170, 100, 255), lightIn);
 
         _envShift.X = (t * 0.02 + _yaw.Angle / 140.0) % 1.0;
         _envShift.Y = _pitch.Angle / 160.0;
@@ -598,21 +595,21 @@ public class LogoBackdrop : Grid
             foreach (var g in _ghosts) g.Opacity = 0;
         }
 
-        UpdateFlare(_flareCyan, pc, il, t);
-        UpdateFlare(_flarePurple, pp, il, t + 2.0);
+        UpdateFlare(_flareCyan, pc, lightIn, t);
+        UpdateFlare(_flarePurple, pp, lightIn, t + 2.0);
 
         _ring1.Angle = t * 55; _ring2.Angle = -t * 40; _ring3.Angle = t * 9;
-        _glowBrush.Opacity = (0.55 + 0.45 * Math.Sin(t * 2.1)) * il;
+        _glowBrush.Opacity = (0.55 + 0.45 * Math.Sin(t * 2.1)) * lightIn;
         _faceGlow.Opacity = Math.Min(1, 0.9 + 0.08 * Math.Sin(t * 1.3) + flashIn * 0.1);
 
-        _aura.Opacity = (0.6 + 0.3 * Math.Sin(t * 1.1)) * il + flashIn * 0.4;
-        _halo.Opacity = Math.Min(1, (0.55 + 0.2 * Math.Sin(t * 1.7)) * il + 0.35 * sw + 0.40 * flashIn);
+        _aura.Opacity = (0.6 + 0.3 * Math.Sin(t * 1.1)) * lightIn + flashIn * 0.4;
+        _halo.Opacity = Math.Min(1, (0.55 + 0.2 * Math.Sin(t * 1.7)) * lightIn + 0.35 * sw + 0.40 * flashIn);
         double fitAnim = 1.0 / (1.0 + 2.8 * (1 - intro));
         _haloScale.ScaleX = Math.Max(0.2, Math.Abs(Math.Cos(_yaw.Angle * Math.PI / 180))) * fitAnim;
         _haloScale.ScaleY = Math.Cos(_pitch.Angle * Math.PI / 180) * fitAnim;
 
         _raysRot.Angle = t * 2.2;
-        _rays.Opacity = (0.55 + 0.25 * Math.Sin(t * 0.6)) * il + flashIn;
+        _rays.Opacity = (0.55 + 0.25 * Math.Sin(t * 0.6)) * lightIn + flashIn;
 
         double p = (t * 0.26) % 1.7 - 0.35;
         _shineA.Offset = Math.Clamp(p, 0.43, 0.99);
@@ -636,7 +633,7 @@ public class LogoBackdrop : Grid
             sp.Y -= sp.Vy * dt;
             sp.X += sp.Vx * dt + Math.Sin(t * 0.7 + sp.Phase) * 0.12 * sp.Depth;
             if (sp.Y < -20) { sp.Y = ch + 20; sp.X = _rnd.NextDouble() * cw; }
-            sp.E.Opacity = sp.Base * (0.4 + 0.6 * Math.Sin(t * sp.Speed + sp.Phase)) * Math.Max(0.15, il);
+            sp.E.Opacity = sp.Base * (0.4 + 0.6 * Math.Sin(t * sp.Speed + sp.Phase)) * Math.Max(0.15, lightIn);
             Canvas.SetLeft(sp.E, sp.X);
             Canvas.SetTop(sp.E, sp.Y);
         }
