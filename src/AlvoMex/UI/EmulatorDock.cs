@@ -85,22 +85,22 @@ public class EmulatorDock : Window
     void Track()
     {
         // Ownership chain can change between ticks (full-screen overlay / resizable window)
-        var (wH, fs) = _emu.GetWindows(_vm.Info.Id);
-        bool owner = wH != nint.Zero && fs != nint.Zero && !Native.IsIconic(wH) && Native.IsWindowVisible(fs) && !_emu.IsFullScreen(_vm.Info.Id);
+        var (topWin, phoneWin) = _emu.GetWindows(_vm.Info.Id);
+        bool owner = topWin != nint.Zero && phoneWin != nint.Zero && !Native.IsIconic(topWin) && Native.IsWindowVisible(phoneWin) && !_emu.IsFullScreen(_vm.Info.Id);
         if (!owner) { if (_visibleState) { Native.ShowWindow(_hwnd, Native.SW_HIDE); _visibleState = false; } return; }
-        if (_owner != wH) { Native.SetWindowLongPtr(_hwnd, Native.GWLP_HWNDPARENT, wH); _owner = wH; }
-        Native.GetWindowRect(fs, out var r);
+        if (_owner != topWin) { Native.SetWindowLongPtr(_hwnd, Native.GWLP_HWNDPARENT, topWin); _owner = topWin; }
+        Native.GetWindowRect(phoneWin, out var r);
         int w = r.Right - r.Left;
         double scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
         double dipW = w / scale;
         if (Math.Abs(Width - dipW) > 0.5) Width = dipW;
         ((FrameworkElement)Content).Measure(new Size(dipW, double.PositiveInfinity));
         int h = (int)Math.Ceiling(((FrameworkElement)Content).DesiredSize.Height * scale);
-        var screen = Native.WorkAreaOf(fs);  // the instance's monitor
+        var screen = Native.WorkAreaOf(phoneWin);  // the instance's monitor
         // below the emulator; if that runs off the work area, beside it (right, else left)
         int left = r.Left, top = r.Bottom + 4;
         if (top + h > screen.Bottom) { top = Math.Max(screen.Top, Math.Min(r.Bottom, screen.Bottom) - h); left = r.Right + 3; if (left + w > screen.Right) left = r.Left - w - 3; }
-        nint above = Native.GetWindow(fs, Native.GW_HWNDPREV);
+        nint above = Native.GetWindow(phoneWin, Native.GW_HWNDPREV);
         if (above == _hwnd) Native.SetWindowPos(_hwnd, nint.Zero, left, top, w, h, Native.SWP_SHOWWINDOW | Native.SWP_NOACTIVATE | Native.SWP_NOZORDER);
         else Native.SetWindowPos(_hwnd, above, left, top, w, h, Native.SWP_SHOWWINDOW | Native.SWP_NOACTIVATE);
         _visibleState = true;
