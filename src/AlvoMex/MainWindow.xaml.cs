@@ -543,24 +543,24 @@ public partial class MainWindow : Window
         var vm = VmFrom(sender); if (vm == null) return;
         var btn = (Button)sender;
         var menu = new ContextMenu { PlacementTarget = btn, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-        MenuItem E(string glyph, string text, bool enabled, Action act)
+        MenuItem Item(string glyph, string text, bool enabled, Action act)
         {
             var mi = new MenuItem { Header = text, Tag = glyph, IsEnabled = enabled };
             mi.Click += (_, _) => act();
             menu.Items.Add(mi);
             return mi;
         }
-        E("\uE8A7", "Bring window to front", !vm.IsOff, () => Emu.BringToFront(vm.Info.Id));
-        E("\uE740", vm.IsFullScreen ? "Exit full screen" : "Full screen", vm.IsBooted, async () => await ToggleFullScreen(vm));
-        E("\uE777", "Cold boot (full restart)", vm.IsOff, async () => await LaunchPhone(vm, cold: true));
-        E("\uE70F", "Phone settings…", vm.IsOff, () => EditPhone(vm));
-        E("\uE8B7", "Open phone folder", true, () => OpenFolder(Avds.AvdDir(vm.Info.Id)));
-        E("\uE895", "Factory reset (wipe data)…", vm.IsOff, async () =>
+        Item("\uE8A7", "Bring window to front", !vm.IsOff, () => Emu.BringToFront(vm.Info.Id));
+        Item("\uE740", vm.IsFullScreen ? "Exit full screen" : "Full screen", vm.IsBooted, async () => await ToggleFullScreen(vm));
+        Item("\uE777", "Cold boot (full restart)", vm.IsOff, async () => await LaunchPhone(vm, cold: true));
+        Item("\uE70F", "Phone settings…", vm.IsOff, () => EditPhone(vm));
+        Item("\uE8B7", "Open phone folder", true, () => OpenFolder(Avds.AvdDir(vm.Info.Id)));
+        Item("\uE895", "Factory reset (wipe data)…", vm.IsOff, async () =>
         {
             if (Dlg.Confirm(this, "Factory reset?", "This erases everything on " + vm.Name + " — apps, accounts, photos and settings — and boots it like new. This can't be undone.", "Reset Phone", DlgKind.Warning))
                 await LaunchPhone(vm, cold: true, wipe: true);
         });
-        E("\uE74D", "Delete phone…", vm.IsOff, () => DeletePhone(vm));
+        Item("\uE74D", "Delete phone…", vm.IsOff, () => DeletePhone(vm));
         menu.IsOpen = true;
     }
 
