@@ -56,7 +56,7 @@ public class SdkRepositoryTests
 
     [Theory]
     [InlineData("28", "Android 9 Pie")]
-    [InlineData("34.1", "Android 14 QPR")]
+    [InlineData("34.1", "Android 14 QPR1")]
     [InlineData("35.0", "Android 15")]
     [InlineData("40", "Android 20")]
     [InlineData("27", "Android (API 27)")]

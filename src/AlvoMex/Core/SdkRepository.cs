@@ -129,7 +129,7 @@ namespace AlvoMex.Core
                 _ => major > 37 ? "Android " + (major - 20) : "Android (API " + api + ")",
             };
             if (api.Contains('.') && !api.EndsWith(".0"))
-                name += " QPR";          // 34.1 = 14 QPR1, 34.2 = 14 QPR2, 35.1 QPR1, 36.3 QPR3…
+                name += " QPR" + api[(api.IndexOf('.') + 1)..];   // 34.1 = 14 QPR1, 34.2 = 14 QPR2, 35.1 QPR1, 36.3 QPR3…
             return name;
         }
 
