@@ -69,6 +69,11 @@ public class AvdManagerTests
         var cfg = Config(avds, p);
         Assert.Equal(("kept", "6144", "swiftshader_indirect"), (cfg["hw.custom.key"], cfg["hw.ramSize"], cfg["hw.gpu.mode"]));
         Assert.Equal(6144, avds.List().Single().RamMb);
+
+        var ini = Path.Combine(t.S.AvdHome, p.Id + ".ini");   // the registration can't be written: Save says so
+        File.Delete(ini); Directory.CreateDirectory(ini);
+        Assert.Throws<UnauthorizedAccessException>(() => avds.Save(p));
+        Assert.Single(avds.List());
     }
 
     [Fact]

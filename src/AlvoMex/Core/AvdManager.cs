@@ -54,7 +54,7 @@ public class AvdManager
                 var p = JsonSerializer.Deserialize<PhoneInfo>(File.ReadAllText(metaPath));
                 if (p == null) continue;
                 p.Id = id;
-                WriteIni(p); // heal/create the AVD registration file
+                try { WriteIni(p); } catch { } // heal/create the AVD registration file; WriteIni logs a failure
                 list.Add(p);
             }
             catch (Exception ex) { Log.Error($"Bad phone metadata in {dir}", ex); }
@@ -151,7 +151,7 @@ public class AvdManager
             var p = IniPath(info.Id);
             if (!File.Exists(p) || File.ReadAllText(p) != ini) File.WriteAllText(p, ini, new UTF8Encoding(false));
         }
-        catch (Exception ex) { Log.Error("Writing AVD ini failed", ex); }
+        catch (Exception ex) { Log.Error("Writing AVD ini failed", ex); throw; }
     }
 
     /// <summary>
