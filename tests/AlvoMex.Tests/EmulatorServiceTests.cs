@@ -51,6 +51,7 @@ public class EmulatorServiceTests
         await emu.StopAsync(phone.Id);
         Assert.False(emu.Running.ContainsKey(phone.Id));
         await Until(() => !File.Exists(flag), "the clean exit removed the session flag");
+        Assert.Throws<InvalidOperationException>(() => rp.Proc.Id);    // the exited emulator's process was released
         Assert.Null(crash);
         Assert.Contains("Saving state on exit", File.ReadAllText(rp.LogPath));
         await Assert.ThrowsAsync<InvalidOperationException>(() => emu.OpenPlayStoreAsync(phone.Id));

@@ -107,6 +107,7 @@ public partial class EmulatorService
 
         int code = rp.Proc.ExitCode;
         Running.TryRemove(new KeyValuePair<string, RunningPhone>(rp.Id, rp));
+        rp.Proc.Dispose();
         lock (log) log.Dispose();
         if (code == 0) { try { File.Delete(flag); } catch { } }
         Log.Info($"{rp.Id}: emulator exited with code {code}");
@@ -126,11 +127,12 @@ public partial class EmulatorService
         {
             using var cts = new CancellationTokenSource(StopWaitMs);
             try { await rp.Proc.WaitForExitAsync(cts.Token); }
+            catch (InvalidOperationException) { }   // it exited already and WatchAsync released it
             catch (OperationCanceledException)
             {
                 Log.Info(id + " didn't quit in time — killing the emulator");
                 try { rp.Proc.Kill(entireProcessTree: true); } catch { }
-                await rp.Proc.WaitForExitAsync();
+                try { await rp.Proc.WaitForExitAsync(); } catch (InvalidOperationException) { }
             }
         }
         Running.TryRemove(new KeyValuePair<string, RunningPhone>(id, rp));
