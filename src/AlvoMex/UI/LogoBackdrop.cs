@@ -878,7 +878,8 @@ public class LogoBackdrop : Grid
             var g = new double[gw + 1, gh + 1];
             for (int u = 0; u <= gw; u++)
                 for (int v = 0; v <= gh; v++) g[u, v] = rnd.NextDouble();
-            for (int v = 0; v <= gh; v++) g[gw, v] = g[0, v]; // periodic so the ribbons never seam
+            for (int v = 0; v <= gh; v++) g[gw, v] = g[0, v]; // periodic both ways so the ribbons never seam
+            for (int u = 0; u <= gw; u++) g[u, gh] = g[u, 0];
             return g;
         }
 
