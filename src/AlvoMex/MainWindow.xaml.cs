@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -307,9 +308,9 @@ public partial class MainWindow : Window
             hint = "Hardware acceleration isn't available. Open System Check and click “Enable Hypervisor Platform”, and make sure virtualization (VT-x / AMD-V) is on in your BIOS.";
         else if (blob.Contains("gpu") || blob.Contains("opengl") || blob.Contains("vulkan") || blob.Contains("gles"))
             hint = "This looks like a graphics problem. Open the phone's ⋯ menu → Phone settings and switch Graphics to Software, then launch again.";
-        else if (blob.Contains("lock") || blob.Contains("already running") || blob.Contains("another emulator"))
+        else if (Regex.IsMatch(blob, @"\block") || blob.Contains("already running") || blob.Contains("another emulator"))
             hint = "The phone's files were still locked from a previous run. Launch again — DroidForge cleared the locks.";
-        else if (blob.Contains("memory") || blob.Contains("ram"))
+        else if (blob.Contains("memory") || Regex.IsMatch(blob, @"\bram\b"))
             hint = "Not enough free memory. Close other programs or lower the phone's RAM in ⋯ → Phone settings.";
         else hint = "Full details are in Settings → Open logs.";
 
